@@ -406,7 +406,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                             // Imports for a given path keep only modifications whose content
                             // identifier matches this storage. The first one seen with a given Id
                             // wins, and later duplicates are dropped.
-                            foreach (ModificationImportResult extractedModification in dataMapper.Import(this, folderOrZipFilePath, verifySoundFiles: true, gvpContentIdentifier: GvpContentIdentifier.Fsx))
+                            foreach (ModificationImportResult extractedModification in dataMapper.Import(this, folderOrZipFilePath, requiresSignature: true, inferredContentIdentifier: GvpContentIdentifier.Fsx))
                             {
                                 if (extractedModification.Modification.GvpContentIdentifier == this.GvpContentIdentifier
                                     && modificationLookup.ContainsKey(extractedModification.Modification.Id) == false)
@@ -426,7 +426,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                     foreach (string folderOrZipFilePath in createState.PreDiscoveredThirdPartyModificationPaths)
                     {
                         diagnosticsPaths.Push(folderOrZipFilePath);
-                        foreach (ModificationImportResult extractedModification in dataMapper.Import(this, folderOrZipFilePath, verifySoundFiles: true, gvpContentIdentifier: GvpContentIdentifier.Fsx))
+                        foreach (ModificationImportResult extractedModification in dataMapper.Import(this, folderOrZipFilePath, requiresSignature: true, inferredContentIdentifier: GvpContentIdentifier.Fsx))
                         {
                             if (extractedModification.Modification.GvpContentIdentifier == this.GvpContentIdentifier
                                 && modificationLookup.ContainsKey(extractedModification.Modification.Id) == false)

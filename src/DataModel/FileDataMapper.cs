@@ -1131,7 +1131,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         /// </summary>
         private void SetWriteAccessToAnyone(string folderPath)
         {
-                DirectorySecurity acl = Directory.GetAccessControl(folderPath);
+                DirectorySecurity acl = SystemAccess.GetAccessControl(folderPath);
                 FileSystemAccessRule accRule =
                     new FileSystemAccessRule(
                         new SecurityIdentifier(WellKnownSidType.WorldSid, null),

@@ -132,7 +132,7 @@ namespace Jaltavia.EditVoicepack.DomainModel
 				
 				// The size field is little-endian and counts only the bytes after the header.
 				// Adding 8 gives the whole chunk. For example, bytes 24 00 00 00 give 36 + 8 = 44.
-				Int64 dataSize = (Int64)*(ptr + 4) + ((Int64)*(ptr + 5) * 256) + ((Int64)*(ptr + 6) * 65536) + ((Int64)*(ptr + 7) * 16777216);
+				Int64 dataSize = (Int64)(*(ptr + 4)) + ((Int64)(*(ptr + 5)) * 256) + ((Int64)(*(ptr + 6)) * 65536) + ((Int64)(*(ptr + 7)) * 16777216);
 				dataSize += 8;
 
 				// The whole chunk must lie inside the view before the stream can expose it.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Jaltavia.EditVoicepack.DomainModel.Exceptions;
-using Jaltavia.EditVoicepack.DomainModel.Localization;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Microsoft.Win32;
 

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Jaltavia.EditVoicepack.DomainModel.Process;
 using System.Text.RegularExpressions;
 using Jaltavia.EditVoicepack.DataModel.Collections;
 using Jaltavia.EditVoicepack.DataModel;
 using System.ComponentModel;
-using Jaltavia.EditVoicepack.DomainModel.Tasks;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 

@@ -1,5 +1,4 @@
 using System;
-using Jaltavia.EditVoicepack.DomainModel.Localization;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Jaltavia.EditVoicepack.DomainModel.Gvp;
 

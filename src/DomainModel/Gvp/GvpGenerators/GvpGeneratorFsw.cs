@@ -1,5 +1,4 @@
 using Jaltavia.EditVoicepack.DataModel;
-using Jaltavia.EditVoicepack.DomainModel.Localization;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Jaltavia.EditVoicepack.DomainModel.Gvp;
 

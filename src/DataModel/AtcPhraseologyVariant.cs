@@ -1,0 +1,9 @@
+namespace Jaltavia.EditVoicepack.DataModel
+{
+    public enum AtcPhraseologyVariant
+    {
+        BuildIn,
+        Icao,
+        Faa
+    }
+}

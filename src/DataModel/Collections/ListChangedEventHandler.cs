@@ -1,0 +1,7 @@
+namespace Jaltavia.EditVoicepack.DataModel.Collections
+{
+    /// <summary>
+    /// Handles the change of an <see cref="EventedList{T}"/>.
+    /// </summary>
+    public delegate void ListChangedEventHandler<T>(object sender, ListChangedEventArgs<T> e);
+}

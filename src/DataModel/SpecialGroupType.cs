@@ -1,0 +1,8 @@
+namespace Jaltavia.EditVoicepack.DataModel
+{
+    public enum SpecialGroupType
+    {
+        IcaoPhraseology,
+        FaaPhraseology
+    }
+}

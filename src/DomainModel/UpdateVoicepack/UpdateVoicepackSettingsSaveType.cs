@@ -1,0 +1,8 @@
+namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
+{
+    internal enum UpdateVoicepackSettingsSaveType
+    {
+        CurrentlyApplied,
+        ToBeApplied
+    }
+}
