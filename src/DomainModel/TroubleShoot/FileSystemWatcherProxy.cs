@@ -54,23 +54,24 @@ namespace Jaltavia.EditVoicepack.DomainModel.TroubleShoot
 
         private void RelayChanged(object sender, FileSystemEventArgs e)
         {
-            // Only the directory is mapped back; the name part of e.Name is kept as reported, and
+            // Only the directory is mapped back. e.Name also holds the subfolders below the
+            // watched folder, which the directory already has, so only its file name is kept;
             // the new args rebuild FullPath from both.
             string directoryPathAdjustedBack = SystemAccess.AdjustFilePathBack(Path.GetDirectoryName(e.FullPath));
             // Null-conditional invoke: with no subscriber the event is dropped.
-            this.Changed?.Invoke(this, new FileSystemEventArgs(e.ChangeType, directoryPathAdjustedBack, e.Name));
+            this.Changed?.Invoke(this, new FileSystemEventArgs(e.ChangeType, directoryPathAdjustedBack, Path.GetFileName(e.Name)));
         }
 
         private void RelayCreated(object sender, FileSystemEventArgs e)
         {
             string directoryPathAdjustedBack = SystemAccess.AdjustFilePathBack(Path.GetDirectoryName(e.FullPath));
-            this.Created?.Invoke(this, new FileSystemEventArgs(e.ChangeType, directoryPathAdjustedBack, e.Name));
+            this.Created?.Invoke(this, new FileSystemEventArgs(e.ChangeType, directoryPathAdjustedBack, Path.GetFileName(e.Name)));
         }
 
         private void RelayDeleted(object sender, FileSystemEventArgs e)
         {
             string directoryPathAdjustedBack = SystemAccess.AdjustFilePathBack(Path.GetDirectoryName(e.FullPath));
-            this.Deleted?.Invoke(this, new FileSystemEventArgs(e.ChangeType, directoryPathAdjustedBack, e.Name));
+            this.Deleted?.Invoke(this, new FileSystemEventArgs(e.ChangeType, directoryPathAdjustedBack, Path.GetFileName(e.Name)));
         }
     }
 }

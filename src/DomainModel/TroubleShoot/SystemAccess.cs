@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Text;
@@ -27,40 +28,40 @@ namespace Jaltavia.EditVoicepack.DomainModel.TroubleShoot
 
         public static bool Is64Bit => Environment.Is64BitOperatingSystem;
 
-        public static bool FileExists(string path) => File.Exists(path);
+        public static bool FileExists(string path) => File.Exists(OnDisk(path));
 
-        public static bool DirectoryExists(string path) => Directory.Exists(path);
+        public static bool DirectoryExists(string path) => Directory.Exists(OnDisk(path));
 
-        public static void CreateDirectory(string path) => Directory.CreateDirectory(path);
+        public static void CreateDirectory(string path) => Directory.CreateDirectory(OnDisk(path));
 
-        public static void DeleteFile(string path) => File.Delete(path);
+        public static void DeleteFile(string path) => File.Delete(OnDisk(path));
 
-        public static void MoveFile(string sourceFileName, string destFileName) => File.Move(sourceFileName, destFileName);
+        public static void MoveFile(string sourceFileName, string destFileName) => File.Move(OnDisk(sourceFileName), OnDisk(destFileName));
 
         public static FileStream CreateFileStream(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize, FileOptions options)
         {
-            return new FileStream(path, mode, access, share, bufferSize, options);
+            return new FileStream(OnDisk(path), mode, access, share, bufferSize, options);
         }
 
         public static IEnumerable<string> GetFiles(string path, string searchPattern, SearchOption searchOption)
         {
-            return Directory.GetFiles(path, searchPattern, searchOption);
+            return FindBelow(path, folder => Directory.GetFiles(folder, searchPattern, searchOption));
         }
 
         public static IEnumerable<string> GetDirectories(string path, string searchPattern, SearchOption searchOption)
         {
-            return Directory.GetDirectories(path, searchPattern, searchOption);
+            return FindBelow(path, folder => Directory.GetDirectories(folder, searchPattern, searchOption));
         }
 
-        public static string[] ReadAllLines(string path) => File.ReadAllLines(path);
+        public static string[] ReadAllLines(string path) => File.ReadAllLines(OnDisk(path));
 
-        public static string[] ReadAllLines(string path, Encoding encoding) => File.ReadAllLines(path, encoding);
+        public static string[] ReadAllLines(string path, Encoding encoding) => File.ReadAllLines(OnDisk(path), encoding);
 
-        public static void WriteAllText(string path, string contents, Encoding encoding) => File.WriteAllText(path, contents, encoding);
+        public static void WriteAllText(string path, string contents, Encoding encoding) => File.WriteAllText(OnDisk(path), contents, encoding);
 
-        public static DateTime GetLastWriteTimeUtc(string path) => File.GetLastWriteTimeUtc(path);
+        public static DateTime GetLastWriteTimeUtc(string path) => File.GetLastWriteTimeUtc(OnDisk(path));
 
-        public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => File.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
+        public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => File.SetLastWriteTimeUtc(OnDisk(path), lastWriteTimeUtc);
 
         /// <summary>
         /// Without Windows ACLs there is no list to read: the rules added to the empty one are
@@ -127,7 +128,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.TroubleShoot
 
         public static FileSystemWatcherProxy CreateFileSystemWatcher(string path, string filter)
         {
-            string fullPath = NormalizePathName(path);
+            string fullPath = OnDisk(NormalizePathName(path));
             lock (watchedPaths)
             {
                 watchedPaths[fullPath] = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -136,7 +137,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.TroubleShoot
             return new FileSystemWatcherProxy(fullPath, filter);
         }
 
-        public static FileVersionInfo GetVersionInfo(string fileName) => FileVersionInfo.GetVersionInfo(fileName);
+        public static FileVersionInfo GetVersionInfo(string fileName) => FileVersionInfo.GetVersionInfo(OnDisk(fileName));
 
         /// <summary>
         /// Null when the key or the value is missing.
@@ -159,7 +160,53 @@ namespace Jaltavia.EditVoicepack.DomainModel.TroubleShoot
 
         public static Dictionary<string, Dictionary<string, string>> ReadIniFileContent(string path, bool makeCategoriesAndKeysInvariantUpperCase, Regex categoryNameInclusionRegex)
         {
-            return IniFileContent.Read(path, makeCategoriesAndKeysInvariantUpperCase, categoryNameInclusionRegex);
+            return IniFileContent.Read(OnDisk(path), makeCategoriesAndKeysInvariantUpperCase, categoryNameInclusionRegex);
+        }
+
+        /// <summary>
+        /// Windows finds a file whatever the case of its name and takes a backslash as a
+        /// separator, and the program's paths count on it (it lower-cases the SimObjects paths,
+        /// for example). Elsewhere each part of a path that is not there as written is matched
+        /// against the names in its folder without regard to case; a part with no match is kept.
+        /// </summary>
+        private static string OnDisk(string path)
+        {
+            if (Path.DirectorySeparatorChar == '\\' || string.IsNullOrEmpty(path))
+            {
+                return path;
+            }
+
+            string slashed = path.Replace('\\', '/');
+            string parent = Path.GetDirectoryName(slashed);
+            if (File.Exists(slashed) || Directory.Exists(slashed) || string.IsNullOrEmpty(parent))
+            {
+                return slashed;
+            }
+
+            parent = OnDisk(parent);
+            string name = Path.GetFileName(slashed);
+            if (Directory.Exists(parent))
+            {
+                foreach (string entry in Directory.EnumerateFileSystemEntries(parent))
+                {
+                    if (string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return entry;
+                    }
+                }
+            }
+
+            return Path.Combine(parent, name);
+        }
+
+        /// <summary>
+        /// The paths found start with the folder as it was given, as on Windows, wherever the
+        /// folder was found.
+        /// </summary>
+        private static IEnumerable<string> FindBelow(string path, Func<string, string[]> find)
+        {
+            string onDisk = OnDisk(path);
+            return find(onDisk).Select(found => path + found.Substring(onDisk.Length)).ToArray();
         }
 
         [DllImport("libc", SetLastError = true)]

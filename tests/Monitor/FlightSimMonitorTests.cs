@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Jaltavia.EditVoicepack.DataModel;
+using Jaltavia.EditVoicepack.DataModel.Collections;
+using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
+using Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances;
+using Jaltavia.EditVoicepack.Tests.Installations;
+using Xunit;
+
+namespace Jaltavia.EditVoicepack.Tests.Monitor
+{
+    [Collection("Machine state")]
+    public class FlightSimMonitorTests
+    {
+        [Fact]
+        public void RequiredIdentifiersFollowTheAircraftCfgFiles()
+        {
+            var logs = new List<string>();
+            EventHandler<FlightSimMonitorResyncLogEventArgs> onLog = (sender, e) => { lock (logs) logs.Add(e.Log); };
+            FlightSimMonitor.ResyncLogAvailable += onLog;
+            try
+            {
+                using (var installation = new TemporaryInstallation())
+                {
+                    FlightSimInfo.ReloadFlightSimulatorInstances();
+                    FlightSimMonitor monitor = FlightSimMonitor.Instance;
+                    RequiredGvpIdentifierMonitor required = monitor.RequiredGvpIdentifiers;
+                    var types = required.GetAtcTypes(GvpContentIdentifier.Fsx);
+                    var models = required.GetAtcModels(GvpContentIdentifier.Fsx);
+                    var airlines = required.GetAirlines(GvpContentIdentifier.Fsx);
+                    string jet = installation.PathOf("SimObjects", "Airplanes", "Stand-in Jet", "aircraft.cfg");
+
+                    AssertSoon(monitor, types, "ATC_NAME BOEING", "ATC_NAME CESSNA");
+                    AssertSoon(monitor, models, "AC_MODEL B737", "AC_MODEL C172");
+                    AssertSoon(monitor, airlines, "AIRLINE JETSTREAM", "AIRLINE SKYWAY");
+                    lock (logs)
+                    {
+                        Assert.Contains(logs, log => log.Contains("simobjectpath line: SimObjectPaths.0="));
+                    }
+
+                    // An airline no section uses any more goes; one that another section still uses stays.
+                    File.WriteAllText(jet, "[General]\r\natc_type=Boeing\r\natc_model=B737\r\n[fltsim.0]\r\natc_airline=Jetstream\r\n[fltsim.1]\r\natc_airline=Jetstream\r\n");
+                    AssertSoon(monitor, airlines, "AIRLINE JETSTREAM");
+                    File.WriteAllText(jet, "[General]\r\natc_type=Boeing\r\natc_model=B737\r\n[fltsim.0]\r\natc_airline=Northwind\r\n[fltsim.1]\r\natc_airline=Jetstream\r\n");
+                    AssertSoon(monitor, airlines, "AIRLINE JETSTREAM", "AIRLINE NORTHWIND");
+                    MonitoredSimObjectParentFolder airplanes = monitor.SimObjectParentFolders.Single(
+                        folder => folder.Path.StartsWith(installation.Folder, StringComparison.OrdinalIgnoreCase));
+                    Assert.Equal(2, airplanes.AircraftCfgFiles.Count);
+
+                    string glider = installation.PathOf("SimObjects", "Airplanes", "Glider", "aircraft.cfg");
+                    Directory.CreateDirectory(Path.GetDirectoryName(glider));
+                    File.WriteAllText(glider, "[fltsim.0]\r\ntitle=Glider\r\natc_airline=Soaring\r\n");
+                    AssertSoon(monitor, airlines, "AIRLINE JETSTREAM", "AIRLINE NORTHWIND", "AIRLINE SOARING");
+                    AssertSoon(monitor, types, "ATC_NAME BOEING", "ATC_NAME CESSNA");
+                    AssertSoon(monitor, models, "AC_MODEL B737", "AC_MODEL C172");
+
+                    File.Delete(installation.PathOf("SimObjects", "Airplanes", "Stand-in Cessna", "aircraft.cfg"));
+                    AssertSoon(monitor, types, "ATC_NAME BOEING");
+                    AssertSoon(monitor, models, "AC_MODEL B737");
+                    Assert.Null(monitor.Error);
+                }
+            }
+            finally
+            {
+                FlightSimMonitor.ResyncLogAvailable -= onLog;
+            }
+        }
+
+        /// <summary>
+        /// Waits at most 20 seconds for the monitor to be done reading with the list holding the
+        /// identifiers expected.
+        /// </summary>
+        private static void AssertSoon(FlightSimMonitor monitor, EventedList<RequiredGvpIdentifier> list, params string[] expected)
+        {
+            SpinWait.SpinUntil(() => !monitor.IsLoadingAircraftCfgFiles && Identifiers(list).SequenceEqual(expected), TimeSpan.FromSeconds(20));
+            Assert.Equal(expected, Identifiers(list));
+        }
+
+        private static string[] Identifiers(EventedList<RequiredGvpIdentifier> list)
+        {
+            return list.ToArray().Select(identifier => identifier.GvpIdentifier).OrderBy(text => text, StringComparer.Ordinal).ToArray();
+        }
+    }
+}
