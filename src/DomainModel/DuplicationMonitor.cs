@@ -197,15 +197,16 @@ namespace Jaltavia.EditVoicepack.DomainModel
         /// <param name="e">Which property changed.</param>
         private void ModificationPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // Other properties, IsIncluded among them, do not move the modification between
-            // buckets.
+            // Other properties do not move the modification between buckets.
             switch (e.PropertyName)
             {
                 case "Identifier":
                 case "ForceVariation":
                 case "Variation":
                 case "ModificationType":
-                    // These might change the bucket a modification belongs to.
+                case "IsIncluded":
+                    // These might change the bucket a modification belongs to, or how many in it
+                    // are included.
                     EnsureInCorrectBucket((Modification)sender);
                     break;
             }
