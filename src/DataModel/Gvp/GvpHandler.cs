@@ -20,7 +20,7 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
         /// </summary>
         private const int GeneratorMarkPosition = 12;
 
-        private const string GeneratorMark = "EVPG";
+        internal const string GeneratorMark = "EVPG";
 
         /// <summary>
         /// The length of the file the table was read from, which holds every sound offset of the
