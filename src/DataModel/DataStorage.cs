@@ -70,7 +70,9 @@ namespace Jaltavia.EditVoicepack.DataModel
             string preDiscoveredThirdPartyModificationPathsXmlFilePath = null
         )
         {
-            cancelationRequester = cancelationRequester ?? CancelationRequester.None;
+            // Without one from the caller, the loads get a requester of their own: a failing load
+            // requests cancelation on it, which must not reach the shared CancelationRequester.None.
+            cancelationRequester = cancelationRequester ?? new CancelationRequester();
             List<GvpContentIdentifier> processedSet = new List<GvpContentIdentifier>();
             Queue<CreateDataStorageState> foundDataStorageQueue = new Queue<CreateDataStorageState>();
             List<FlightSimInfo> flightSimulatorInstances = new List<FlightSimInfo>(FlightSimInfo.GetFlightSimulatorInstances());

@@ -8,19 +8,19 @@ using Microsoft.Win32;
 namespace Jaltavia.EditVoicepack.Stubs.FlightSimulator
 {
     /// <summary>
-    /// An FSX installation in a folder: fsx.exe, the voice pack, two aircraft and an add-on
-    /// scenery folder; FSX.CFG and SCENERY.CFG where FSX keeps them (the roaming and the
-    /// machine-wide application data folders); and the SetupPath value that tells where FSX is
-    /// installed.
+    /// An FSX installation in a folder: fsx.exe, the voice pack, two aircraft (one with two
+    /// liveries) and an add-on scenery folder; FSX.CFG and SCENERY.CFG where FSX keeps them (the
+    /// roaming and the machine-wide application data folders); and the SetupPath value that tells
+    /// where FSX is installed.
     /// </summary>
     public static class StandInInstallation
     {
         public static readonly string[] Voices = { "Male 1", "Male 2" };
 
         /// <summary>
-        /// The demo-sound identifier of the voice pack.
+        /// The voice pack's demo sound: its name starts with "DEMO ".
         /// </summary>
-        public const string DemoSoundIdentifier = "DEMO_SOUND";
+        public const string DemoSoundIdentifier = "DEMO WELCOME";
 
         /// <summary>
         /// FSX is a 32-bit program, so a 64-bit Windows keeps its key under Wow6432Node.
@@ -42,8 +42,10 @@ namespace Jaltavia.EditVoicepack.Stubs.FlightSimulator
 
             WriteAircraft(folder, "Stand-in Jet",
                 "[General]\r\natc_type=Boeing\r\natc_model=B737\r\n\r\n" +
-                "[fltsim.0]\r\ntitle=Stand-in Jet Skyway\r\natc_airline=Skyway\r\natc_flight_number=101\r\n\r\n" +
-                "[fltsim.1]\r\ntitle=Stand-in Jet Jetstream\r\natc_airline=Jetstream\r\natc_flight_number=202\r\n");
+                "[fltsim.0]\r\ntitle=Stand-in Jet Skyway\r\ntexture=Skyway\r\natc_airline=Skyway\r\natc_flight_number=101\r\n\r\n" +
+                "[fltsim.1]\r\ntitle=Stand-in Jet Jetstream\r\ntexture=Jetstream\r\natc_airline=Jetstream\r\natc_flight_number=202\r\n");
+            Directory.CreateDirectory(Path.Combine(folder, "SimObjects", "Airplanes", "Stand-in Jet", "Texture.Skyway"));
+            Directory.CreateDirectory(Path.Combine(folder, "SimObjects", "Airplanes", "Stand-in Jet", "Texture.Jetstream"));
             WriteAircraft(folder, "Stand-in Cessna",
                 "[General]\r\natc_type=Cessna\r\natc_model=C172\r\n\r\n[fltsim.0]\r\ntitle=Stand-in Cessna\r\natc_id=N172SI\r\n");
             Directory.CreateDirectory(Path.Combine(folder, "Addon Scenery", "Scenery"));
