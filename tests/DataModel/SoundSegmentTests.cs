@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Jaltavia.EditVoicepack.DataModel;
+using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 using Xunit;
 
 namespace Jaltavia.EditVoicepack.Tests.DataModel
@@ -53,6 +54,35 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel
             Assert.NotSame(segment, clone);
             Assert.Equal("intro 15 (100-2500)", clone.ToString());
             Assert.Equal("hash", clone.Hash);
+        }
+
+        [Fact]
+        public void SegmentListChangesStampTheModificationButChangesToItsCloneDoNot()
+        {
+            var modification = new Modification(ModificationType.Phrase, "intro", null, GvpContentIdentifier.Fsx);
+            SoundSegmentCollection segments = modification.GetSoundSegments(0);
+            var segment = new SoundSegment("intro", 0, null) { SampleEnd = 10 };
+
+            modification.Timestamp = DateTime.MinValue;
+            segments.Add(segment);
+            Assert.NotEqual(DateTime.MinValue, modification.Timestamp);
+
+            modification.Timestamp = DateTime.MinValue;
+            SoundSegmentCollection deep = segments.Clone(true);
+            SoundSegmentCollection shallow = segments.Clone(false);
+            deep.Add(new SoundSegment("outro", 1, null));
+            deep.RemoveAt(0);
+            shallow.Clear();
+
+            Assert.Equal(DateTime.MinValue, modification.Timestamp);
+            Assert.Same(modification, deep.Modification);
+            Assert.Same(segment, segments[0]);
+            Assert.Same(segment, segments.Clone(false)[0]);
+            Assert.NotSame(segment, segments.Clone(true)[0]);
+            Assert.Equal(segment.ToString(), segments.Clone(true)[0].ToString());
+
+            segments.RemoveAt(0);
+            Assert.NotEqual(DateTime.MinValue, modification.Timestamp);
         }
     }
 }

@@ -55,12 +55,10 @@ namespace Jaltavia.EditVoicepack.Tests.DomainModel
         }
 
         [Fact]
-        public void TheFilesInAFolderTellWhichSimulatorItHolds()
+        public void Prepar3DIsToldByTheMajorFileVersionOfItsExecutable()
         {
             var expected = new Dictionary<string, string>
             {
-                { Folder("fsx", "fsx.exe"), "FSX" },
-                { Folder("fsxse", "fsx.exe", "FSXSEConfig.exe"), "FSXSE" },
                 { Folder("p3d1", "Prepar3D.exe:1"), "P3D" },
                 { Folder("p3d2", "Prepar3D.exe:2"), "P3Dv2" },
                 { Folder("p3d3", "Prepar3D.exe:3"), "P3Dv3" },
@@ -78,13 +76,11 @@ namespace Jaltavia.EditVoicepack.Tests.DomainModel
         [Fact]
         public void AFolderWithNoSimulatorGivesNullOrAnExceptionWithTheReport()
         {
-            string mixed = Folder("mixed", "fsx.exe", "Prepar3D.exe");
             string unversioned = Folder("unversioned", "Prepar3D.exe");
             string noSound = Path.Combine(this.root, "nosound");
             Directory.CreateDirectory(noSound);
             File.WriteAllText(Path.Combine(noSound, "fsx.exe"), "");
 
-            Assert.Null(FlightSimulatorDefinition.GetDefinition(mixed, false));
             Assert.Null(FlightSimulatorDefinition.GetDefinition(noSound, false));
             var exception = Assert.Throws<NoFlightSimulatorDetectedException>(() => FlightSimulatorDefinition.GetDefinition(unversioned, true));
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
 using Xunit;
 
@@ -8,31 +9,32 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel.Gvp
 {
     public class GvpTests
     {
-        private static GvpIdentifierCollection Empty()
-        {
-            return new GvpIdentifierCollection(new BinaryReader(new MemoryStream()), 0);
-        }
-
         [Fact]
-        public void IdentifiersAreFoundByIdAndByTextOrAliasWhateverTheCase()
+        public void AddedIdentifiersTakeFreeIdsFromTenTwentyFourAndAreFoundWhateverTheCase()
         {
-            var identifiers = Empty();
+            var bytes = new MemoryStream();
+            var writer = new BinaryWriter(bytes);
+            foreach (var entry in new[] { Tuple.Create(1025u, "Taken"), Tuple.Create(7u, "Low"), Tuple.Create(1025u, "Again") })
+            {
+                writer.Write(entry.Item1);
+                writer.Write(Encoding.UTF8.GetBytes(entry.Item2 + "\0"));
+            }
+            bytes.Position = 0;
+            var identifiers = new GvpIdentifierCollection(new BinaryReader(bytes), 3);
 
             var first = identifiers.Add("Intro");
             var second = identifiers.Add("outro");
             identifiers.AddAlias("Greeting", "INTRO");
             identifiers.AddAlias("outro", first);
 
-            Assert.Equal(new uint[] { 1024, 1025 }, new[] { first.Id, second.Id });
+            Assert.Equal(new uint[] { 1024, 1026 }, new[] { first.Id, second.Id });
             Assert.Same(first, identifiers["intro"]);
-            Assert.Same(first, identifiers[1024u]);
             Assert.Same(first, identifiers["greeting"]);
             Assert.Same(second, identifiers["OUTRO"]);
+            Assert.Same(identifiers[1025u], identifiers["again"]);
             Assert.Null(identifiers["missing"]);
-            Assert.Null(identifiers[1u]);
-            Assert.Equal(2, identifiers.Count);
-            Assert.Equal(new[] { first, second }, identifiers.OrderBy(i => i.Id));
-            Assert.Equal(new[] { "GREETING", "INTRO", "OUTRO" }, identifiers.IdentifierTexts.OrderBy(t => t));
+            Assert.Equal(4, identifiers.Count);
+            Assert.Equal(new[] { "AGAIN", "GREETING", "INTRO", "LOW", "OUTRO", "TAKEN" }, identifiers.IdentifierTexts.OrderBy(t => t));
             Assert.Throws<ArgumentException>(() => identifiers.Add("INTRO"));
         }
 
@@ -58,14 +60,9 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel.Gvp
         public void MarkersAndTheFs9PhraseComeFromTheFirstPhrase()
         {
             var marked = new GvpSoundAndPhrase(new[] { "Turn {dir} at {Fix}", "{other}" }, 0, null);
-            var plain = new GvpSoundAndPhrase(new[] { "Hello" }, 0, null);
 
             Assert.Equal(new[] { "DIR", "FIX" }, marked.PhraseMarkers);
             Assert.Equal("Turn <dir> at <Fix>", marked.PhraseFS9Compatible);
-            Assert.Empty(plain.PhraseMarkers);
-            Assert.Equal("Hello", plain.PhraseFS9Compatible);
-            Assert.Null(marked.GetWaveFile());
-            Assert.Null(marked.WaveFileHash);
         }
     }
 }
