@@ -202,8 +202,7 @@ namespace Jaltavia.EditVoicepack.DomainModel
 
         private static ulong GetUInt64(byte[] bb, int pos)
         {
-            return
-                (uint)(bb[pos++] | bb[pos++] << 8 | bb[pos++] << 16 | bb[pos++] << 24);
+            return BitConverter.ToUInt64(bb, pos);
         }
 
         private byte[] Hash
