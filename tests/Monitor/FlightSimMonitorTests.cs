@@ -50,16 +50,18 @@ namespace Jaltavia.EditVoicepack.Tests.Monitor
                         folder => folder.Path.StartsWith(installation.Folder, StringComparison.OrdinalIgnoreCase));
                     Assert.Equal(2, airplanes.AircraftCfgFiles.Count);
 
-                    string glider = installation.PathOf("SimObjects", "Airplanes", "Glider", "aircraft.cfg");
-                    Directory.CreateDirectory(Path.GetDirectoryName(glider));
-                    File.WriteAllText(glider, "[fltsim.0]\r\ntitle=Glider\r\natc_airline=Soaring\r\n");
+                    // An aircraft.cfg without a [General] section gives no type or model; a deleted
+                    // one takes its type and model away. (Files are written into folders the
+                    // watcher already has: Mono's watcher can miss a file made in a new folder.)
+                    File.WriteAllText(installation.PathOf("SimObjects", "Airplanes", "Stand-in Cessna", "aircraft.cfg"), "[fltsim.0]\r\ntitle=Glider\r\natc_airline=Soaring\r\n");
                     AssertSoon(monitor, airlines, "AIRLINE JETSTREAM", "AIRLINE NORTHWIND", "AIRLINE SOARING");
-                    AssertSoon(monitor, types, "ATC_NAME BOEING", "ATC_NAME CESSNA");
-                    AssertSoon(monitor, models, "AC_MODEL B737", "AC_MODEL C172");
-
-                    File.Delete(installation.PathOf("SimObjects", "Airplanes", "Stand-in Cessna", "aircraft.cfg"));
                     AssertSoon(monitor, types, "ATC_NAME BOEING");
                     AssertSoon(monitor, models, "AC_MODEL B737");
+
+                    File.Delete(jet);
+                    AssertSoon(monitor, types);
+                    AssertSoon(monitor, models);
+                    AssertSoon(monitor, airlines, "AIRLINE SOARING");
                     Assert.Null(monitor.Error);
                 }
             }
