@@ -35,7 +35,11 @@ namespace Jaltavia.EditVoicepack.Tests.Gvp
                 modification.GetSoundSegments(voice).Add(new SoundSegment("ATC_NAME ALPHA", 0, null) { SampleEnd = 300, SampleStart = 100 });
                 modification.GetSoundSegments(voice).Add(new SoundSegment("ATC_NAME BRAVO", 0, null) { SampleEnd = 700, SampleStart = 200 });
             }
-            new Group("Mine", this.storage).Modifications.Add(modification);
+            var farewell = new Modification(ModificationType.Phrase, "FAREWELL", this.storage, GvpContentIdentifier.Fsx) { Phrase = "bye" };
+            farewell.GetSoundSegments(0).Add(new SoundSegment("ATC_NAME BRAVO", 0, null) { SampleEnd = 100 });
+            var mine = new Group("Mine", this.storage);
+            mine.Modifications.Add(modification);
+            mine.Modifications.Add(farewell);
         }
 
         public void Dispose()
@@ -47,9 +51,13 @@ namespace Jaltavia.EditVoicepack.Tests.Gvp
         [Fact]
         public void WritesTheAppliedModificationInPlaceOfTheOriginal()
         {
+            // A second generation writes the identifier that only a modification brings again.
+            new GvpGeneratorFsx(CancelationRequester.None).Generate(this.storage, this.target, 1, 0);
             new GvpGeneratorFsx(CancelationRequester.None).Generate(this.storage, this.target, 1, 0);
 
             var generated = new GvpHandler(this.target, GvpContentIdentifier.Fsx);
+            Assert.Equal(100u, generated.Identifiers["FAREWELL"][0][0].GetWaveFile().SampleLength);
+            Assert.Null(generated.Identifiers["FAREWELL"][0][1].GetWaveFile());
             GvpSoundAndPhrase greeting = generated.Identifiers["GREETING"][0][1];
             Assert.Equal("welcome {CALLSIGN}", greeting.Phrase);
             Assert.Equal(700u, greeting.GetWaveFile().SampleLength);

@@ -51,9 +51,11 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
             // Table entries in the voice pack's own order, aliases included, then the identifiers
             // that only modifications bring.
             List<KeyValuePair<uint, string>> table = new List<KeyValuePair<uint, string>>();
+            HashSet<uint> tableIds = new HashSet<uint>();
             foreach (string text in identifiers.LoadedIdentifierTextsInOrder)
             {
                 table.Add(new KeyValuePair<uint, string>(identifiers[text].Id, text));
+                tableIds.Add(identifiers[text].Id);
             }
 
             Dictionary<string, Modification> coveringModifications = new Dictionary<string, Modification>();
@@ -69,10 +71,11 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
                 int known;
                 modificationVariationCounts.TryGetValue(identifierText, out known);
                 modificationVariationCounts[identifierText] = Math.Max(known, count);
-                if (identifiers[identifierText] == null)
+                // An identifier added by an earlier generation is in the collection already.
+                GvpIdentifier modified = identifiers[identifierText] ?? identifiers.Add(identifierText);
+                if (tableIds.Add(modified.Id))
                 {
-                    GvpIdentifier added = identifiers.Add(identifierText);
-                    table.Add(new KeyValuePair<uint, string>(added.Id, added.Text));
+                    table.Add(new KeyValuePair<uint, string>(modified.Id, modified.Text));
                 }
             }
 
