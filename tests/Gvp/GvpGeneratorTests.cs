@@ -18,13 +18,14 @@ namespace Jaltavia.EditVoicepack.Tests.Gvp
 
         /// <summary>
         /// A voice pack of two voices, with GREETING changed to a new phrase whose audio joins
-        /// 200 samples of ALPHA and 500 of BRAVO.
+        /// 200 samples of ALPHA and 500 of BRAVO. BRAVO is also named by the alias "ATC_NAME B".
         /// </summary>
         public GvpGeneratorTests()
         {
             var writer = new GvpFileWriter("Male 1", "Male 2");
             writer.AddIdentifier(1, "ATC_NAME ALPHA", new[] { new GvpSound(GvpFileWriter.Tone(22050, 440), "alpha"), new GvpSound(GvpFileWriter.Tone(11025, 440), "alpha", "alfa") });
             writer.AddIdentifier(2, "ATC_NAME BRAVO", new[] { new GvpSound(GvpFileWriter.Tone(2000, 660), "bravo"), new GvpSound(GvpFileWriter.Tone(2000, 330), "bravo") });
+            writer.AddAlias(2, "ATC_NAME B");
             writer.AddIdentifier(3, "GREETING", new[] { new GvpSound(GvpFileWriter.Tone(900, 300), "hello"), new GvpSound(null, "hello") });
             writer.Save(this.source);
             this.storage = new DataStorage(new GvpHandler(this.source, GvpContentIdentifier.Fsx));
@@ -65,6 +66,20 @@ namespace Jaltavia.EditVoicepack.Tests.Gvp
             Assert.Equal(this.storage.GvpHandler.Identifiers["ATC_NAME BRAVO"][0][0].WaveFileHash, generated.Identifiers["ATC_NAME BRAVO"][0][0].WaveFileHash);
             Assert.True(GvpHandler.IsModifiedGvpFile(this.target, false));
             Assert.False(GvpHandler.IsModifiedGvpFile(this.source, false));
+        }
+
+        [Fact]
+        public void AModificationNamedByAnAliasTakesThePlaceOfItsIdentifier()
+        {
+            var viaAlias = new Modification(ModificationType.Phrase, "ATC_NAME B", this.storage, GvpContentIdentifier.Fsx) { Phrase = "via alias" };
+            viaAlias.GetSoundSegments(0).Add(new SoundSegment("ATC_NAME ALPHA", 0, null) { SampleEnd = 1500 });
+            new Group("Aliases", this.storage).Modifications.Add(viaAlias);
+
+            new GvpGeneratorFsx(CancelationRequester.None).Generate(this.storage, this.target, 1, 0);
+
+            GvpSoundAndPhrase bravo = new GvpHandler(this.target, GvpContentIdentifier.Fsx).Identifiers["ATC_NAME BRAVO"][0][0];
+            Assert.Equal("via alias", bravo.Phrase);
+            Assert.Equal(1500u, bravo.GetWaveFile().SampleLength);
         }
 
         [Fact]

@@ -62,7 +62,11 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
             Dictionary<string, int> modificationVariationCounts = new Dictionary<string, int>();
             foreach (Modification modification in dataStorage.GetAppliedModifications(false))
             {
-                string identifierText = modification.Identifier.ToUpperInvariant();
+                // An identifier added by an earlier generation is in the collection already, and
+                // an alias resolves to the identifier it names: the modification is keyed by that
+                // identifier's own text, which the write loop looks up.
+                GvpIdentifier modified = identifiers[modification.Identifier] ?? identifiers.Add(modification.Identifier);
+                string identifierText = modified.Text;
                 // A forced variation covers only its variation and wins over a modification of
                 // all variations.
                 string key = modification.ForceVariation ? identifierText + ":" + modification.Variation : identifierText;
@@ -71,8 +75,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
                 int known;
                 modificationVariationCounts.TryGetValue(identifierText, out known);
                 modificationVariationCounts[identifierText] = Math.Max(known, count);
-                // An identifier added by an earlier generation is in the collection already.
-                GvpIdentifier modified = identifiers[identifierText] ?? identifiers.Add(identifierText);
                 if (tableIds.Add(modified.Id))
                 {
                     table.Add(new KeyValuePair<uint, string>(modified.Id, modified.Text));
