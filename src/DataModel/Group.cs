@@ -101,6 +101,10 @@ namespace Jaltavia.EditVoicepack.DataModel
 
             if (newParent != null)
                 newParent.Groups.Add(this);
+
+            // The new parent may give a different inclusion, which is told as a parent's change is.
+            if (this.lastIsIncludedRaised != this.IsIncluded)
+                this.OnNodeIsIncludedChanged();
         }
 
         protected override void OnNodeIsIncludedChanged()

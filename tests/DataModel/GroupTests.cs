@@ -36,6 +36,29 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel
         }
 
         [Fact]
+        public void AMovedGroupTellsItsModificationsTheInclusionOfItsNewParent()
+        {
+            DataStorage storage = TestVoicepack.CreateStorage();
+            var airlines = new Group("Airlines", storage);
+            var from = new Group("From", storage);
+            var to = new Group("To", storage);
+            var charter = new Group("Charter", from);
+            Modification n1 = TestVoicepack.NewModification(storage, "AIRLINE FOO");
+            Modification n2 = TestVoicepack.NewModification(storage, "AIRLINE FOO");
+            n1.ForceVariation = n2.ForceVariation = true;
+            airlines.Modifications.Add(n1);
+            charter.Modifications.Add(n2);
+            from.Inclusion = Inclusion.Exclude;
+            Assert.False(n1.IsDublicate || n2.IsDublicate);
+
+            charter.Move(to);
+            Assert.True(n1.IsDublicate && n2.IsDublicate);
+
+            to.Inclusion = Inclusion.Exclude;
+            Assert.False(n1.IsDublicate || n2.IsDublicate);
+        }
+
+        [Fact]
         public void InheritingGroupsFollowTheirParentAndAreToldWhenItChanges()
         {
             var root = new Group("root", null);
