@@ -207,6 +207,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                             && progressCallback != null)
                         {
                             progressCallback(progressDescription, progressPercent);
+                            lastProgressPercent = progressPercent;
                         }
                     }
                     continue;

@@ -10,7 +10,8 @@ namespace Jaltavia.EditVoicepack.DataModel
         LoadingFlightSimulatorAtcVoiceFiles,
         LoadingEditVoicepackData,
         Loading3rdPartyModifications,
-        DownloadingUpdates,
-        Completed
+        // The progress report shows the stages above as 0.5 to 0.8; these two follow them.
+        DownloadingUpdates = 9,
+        Completed = 10
     }
 }

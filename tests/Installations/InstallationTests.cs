@@ -49,18 +49,19 @@ namespace Jaltavia.EditVoicepack.Tests.Installations
             {
                 FlightSimInfo.ReloadFlightSimulatorInstances();
                 var progress = new List<string>();
+                var fractions = new List<double>();
                 int available = 0;
                 DataStorage ended = null;
 
                 // The update download waits until the stage before it has been reported, so each
-                // stage lasts long enough to be seen.
+                // stage lasts long enough to be seen; the download itself lasts several reports.
                 List<DataStorage> storages = DataStorage.CreateDataStorages(
                     DataStorageLoadType.ForUserInterface,
                     0,
                     list => available++,
-                    (description, fraction) => { lock (progress) progress.Add(description); },
+                    (description, fraction) => { lock (progress) { progress.Add(description); fractions.Add(fraction); } },
                     (contentIdentifier, partitionKey) => WaitFor(progress, Stages[2], Task.FromResult(contentIdentifier)),
-                    (result, storage) => ended = WaitFor(progress, Stages[4], storage)).ToList();
+                    (result, storage) => { Thread.Sleep(300); ended = WaitFor(progress, Stages[4], storage); }).ToList();
 
                 DataStorage fsx = Assert.Single(storages);
                 Assert.Equal(GvpContentIdentifier.Fsx, fsx.GvpContentIdentifier);
@@ -72,6 +73,8 @@ namespace Jaltavia.EditVoicepack.Tests.Installations
                 Assert.Contains(Stages[2], progress);
                 Assert.Contains(Stages[4], progress);
                 Assert.Equal(progress.OrderBy(description => Array.IndexOf(Stages, description)), progress);
+                // Each stage is reported once, and the fraction only goes up.
+                Assert.Equal(fractions.Distinct().OrderBy(fraction => fraction), fractions);
 
                 // Once the voice pack is renamed, as applying one does, the storage finds it again.
                 string gvp = installation.PathOf("Sound", "ATC", "USEnglishBig.gvp");
