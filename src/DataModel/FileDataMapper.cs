@@ -1038,6 +1038,11 @@ namespace Jaltavia.EditVoicepack.DataModel
         {
             string saveFolder = Path.Combine(Folder, "Updater");
             string updateSettingsFile = Path.Combine(saveFolder, "UpdateSettings.xml");
+            if (!SystemAccess.DirectoryExists(saveFolder))
+            {
+                SystemAccess.CreateDirectory(saveFolder);
+                SetWriteAccessToAnyone(saveFolder);
+            }
 
             StringBuilder output = new StringBuilder();
             using (StringWriter stringWriter = new StringWriterWithEncoding(output, Encoding.UTF8))
@@ -1129,7 +1134,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         /// Gives the Everyone group Modify rights on the folder, inherited by new files and
         /// subfolders.
         /// </summary>
-        private void SetWriteAccessToAnyone(string folderPath)
+        private static void SetWriteAccessToAnyone(string folderPath)
         {
                 DirectorySecurity acl = SystemAccess.GetAccessControl(folderPath);
                 FileSystemAccessRule accRule =

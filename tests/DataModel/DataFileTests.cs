@@ -152,7 +152,6 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel
         public void LinkedFlightSimulatorPathsKeepTheFoldersThatExist()
         {
             Assert.False(FileDataMapper.DoesUpdateSettingsExists);
-            Directory.CreateDirectory(Folder + "/Updater");
             string existing = Path.GetTempPath().TrimEnd('/');
 
             FileDataMapper.SetLinkedFlightSimulatorPaths(new[] { existing + "/", "/no/such/simulator" });

@@ -183,7 +183,6 @@ namespace Jaltavia.EditVoicepack.Tests.Installations
                 Assert.Equal(installation.Folder, detected.FlightSimulatorFolder);
                 Assert.True(detected.IsAutoDetected && detected.IsSelected);
 
-                Directory.CreateDirectory(Path.Combine(DataFolder, "Updater"));
                 FileDataMapper.SetLinkedFlightSimulatorPaths(new[] { linked });
                 Assert.True(FlightSimInfo.IsReloadRequired);
                 FlightSimInfo.ReloadFlightSimulatorInstances();
