@@ -214,8 +214,13 @@ namespace Jaltavia.EditVoicepack.DataModel
                     productWebsite = ReadOptionalNodeString(modificationElement, "evp:product/evp:website", nsMgr);
                     productLogo = ReadOptionalElementXmlString(modificationElement, "evp:product/evp:logo", nsMgr);
 
-                    signedXml.LoadXml((XmlElement)modificationElement.SelectSingleNode("sig:Signature", nsMgr));
-                    if (!signedXml.CheckSignature(rsa))
+                    XmlElement signature = (XmlElement)modificationElement.SelectSingleNode("sig:Signature", nsMgr);
+                    if (signature != null)
+                    {
+                        signedXml.LoadXml(signature);
+                    }
+
+                    if (signature == null || !signedXml.CheckSignature(rsa))
                     {
                         throw new InvalidDataException("The addon package is not signed correctly: " + path);
                     }
@@ -271,7 +276,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                     IEnumerable<Modification> mods = ReadFromXml(dataStorage, reader, false);
                     foreach (Modification modification in mods)
                     {
-                        ModificationImportResult result = new ModificationImportResult(
+                        ModificationImportResult result = !requiresSignature ? new ModificationImportResult(modification, path) : new ModificationImportResult(
                             modification,
                             developerName,
                             developerDescription,

@@ -27,6 +27,7 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel
 
             Assert.Equal(new[] { Text(foo), Text(bar) }, results.Select(r => Text(r.Modification)));
             Assert.All(results, r => Assert.Null(r.ValidationError));
+            Assert.All(results, r => Assert.False(r.IsSigned));
             Assert.Equal(Text(foo), Text(this.Import(this.mapper.GetModificationXml(foo), false).Single().Modification));
 
             // Files of the FSX SP1 beta separated the type with a space.
@@ -61,7 +62,8 @@ namespace Jaltavia.EditVoicepack.Tests.DataModel
             string xml = this.mapper.GetModificationXml(TestVoicepack.NewModification(this.storage, "AIRLINE FOO"));
 
             Assert.Single(this.Import(xml, false));
-            Assert.ThrowsAny<Exception>(() => this.Import(xml, true));
+            var refused = Assert.Throws<InvalidDataException>(() => this.Import(xml, true));
+            Assert.StartsWith("The addon package is not signed correctly: ", refused.Message);
             Assert.Throws<ArgumentException>(() => this.Import(xml.Replace("Phrase_", "Sound_"), false));
         }
 
