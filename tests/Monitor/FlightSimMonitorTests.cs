@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -58,6 +59,15 @@ namespace Jaltavia.EditVoicepack.Tests.Monitor
                     AssertSoon(monitor, types, "ATC_NAME BOEING");
                     AssertSoon(monitor, models, "AC_MODEL B737");
 
+                    // A file that cannot be read is reported; once it reads again, the monitor
+                    // goes on from where it was.
+                    File.WriteAllText(jet, "[General]\r\natc_type=" + new string('B', 70000) + "\r\n");
+                    Assert.True(SpinWait.SpinUntil(() => monitor.Error != null, TimeSpan.FromSeconds(20)));
+                    File.WriteAllText(jet, "[General]\r\natc_type=Airbus\r\natc_model=B737\r\n");
+                    AssertSoon(monitor, types, "ATC_NAME AIRBUS");
+                    AssertSoon(monitor, airlines, "AIRLINE SOARING");
+                    Assert.Null(monitor.Error);
+
                     File.Delete(jet);
                     AssertSoon(monitor, types);
                     AssertSoon(monitor, models);
@@ -68,6 +78,47 @@ namespace Jaltavia.EditVoicepack.Tests.Monitor
             finally
             {
                 FlightSimMonitor.ResyncLogAvailable -= onLog;
+            }
+        }
+
+        [Fact]
+        public void AResyncOnTheUiContextGoesOnWhileTheMonitorReportsToIt()
+        {
+            using (var installation = new TemporaryInstallation())
+            {
+                FlightSimInfo.ReloadFlightSimulatorInstances();
+                FlightSimMonitor monitor = FlightSimMonitor.Instance;
+                SynchronizationContext previous = DataStorage.SynchronizationContext;
+                var reloaded = new ManualResetEventSlim();
+                // Runs on the UI context while the monitor waits for it to take the end of loading.
+                PropertyChangedEventHandler onChanged = (sender, e) =>
+                {
+                    if (e.PropertyName == "IsLoadingAircraftCfgFiles" && !monitor.IsLoadingAircraftCfgFiles && !reloaded.IsSet)
+                    {
+                        FlightSimInfo.ReloadFlightSimulatorInstances();
+                        reloaded.Set();
+                    }
+                };
+                var ui = new UiThreadContext();
+                DataStorage.SynchronizationContext = ui;
+                monitor.PropertyChanged += onChanged;
+                try
+                {
+                    FlightSimInfo.ReloadFlightSimulatorInstances();
+                    // A resync still waiting is let go, so the installation can be removed.
+                    if (!reloaded.Wait(TimeSpan.FromSeconds(20)))
+                    {
+                        ui.Thread.Interrupt();
+                    }
+
+                    Assert.True(reloaded.IsSet);
+                    AssertSoon(monitor, monitor.RequiredGvpIdentifiers.GetAtcTypes(GvpContentIdentifier.Fsx), "ATC_NAME BOEING", "ATC_NAME CESSNA");
+                }
+                finally
+                {
+                    monitor.PropertyChanged -= onChanged;
+                    DataStorage.SynchronizationContext = previous;
+                }
             }
         }
 

@@ -193,41 +193,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                         }
                     }
 
-                    // Remove before adding to handle duplicate path with different GVP identifiers
-                    for ( var i = SimObjectParentFolders.Count - 1; i >= 0; i-- )
-                    {
-                        if ( !parentPathsWithOwnerWorkingCopy.ContainsKey( new StringAndGvpContentIdentifierKey( SimObjectParentFolders[ i ].Path, SimObjectParentFolders[ i ].GvpContentIdentifier ) ) )
-                        {
-                            SimObjectParentFolders[ i ].Dispose();
-                            SimObjectParentFolders.RemoveAt( i );
-                        }
-                    }
-
-                    // Watchers created in the loop below are not added to the list; they only
-                    // receive owners. Adding happens on the monitor thread.
-                    var lookup = new Dictionary<StringAndGvpContentIdentifierKey, MonitoredSimObjectParentFolder>();
-
-                    foreach ( var simObjectParentFolder in SimObjectParentFolders )
-                    {
-                        lookup[ simObjectParentFolder.Key ] = simObjectParentFolder;
-                    }
-
-                    foreach ( var pair in parentPathsWithOwnerWorkingCopy )
-                    {
-                        MonitoredSimObjectParentFolder fileSystemWatcher;
-
-                        if ( !lookup.TryGetValue( pair.Key, out fileSystemWatcher ) )
-                        {
-                            fileSystemWatcher = new MonitoredSimObjectParentFolder( pair.Key.StringIdentifier, pair.Key.GvpContentIdentifier, DataStorage.SynchronizationContext, resyncIniFilesRequested );
-                        }
-
-                        fileSystemWatcher.Owners.Clear();
-
-                        foreach ( var owner in pair.Value )
-                        {
-                            fileSystemWatcher.Owners.Add( owner );
-                        }
-                    }
                 }
                 catch ( Exception ex )
                 {
@@ -245,7 +210,8 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
             }
 
             // Error, map and flag are published together so the monitor thread never sees a new
-            // map with an old error.
+            // map with an old error. Only the monitor thread changes the folder list and its
+            // watchers, from the published map.
             lock ( lockObject )
             {
                 resyncFlightSimInstancesError = error;
@@ -275,20 +241,19 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                 {
                     if ( !resyncIniFilesRequested.WaitOne( 100 ) )
                     {
-                        lock ( lockObject )
+                        // Not under lockObject: a resync on the UI context waits for that lock,
+                        // while Send waits for the UI context.
+                        if ( !isResyncingFlightSimInstances )
                         {
-                            if ( !isResyncingFlightSimInstances )
-                            {
-                                // Send blocks until the UI context has run the delegate, so
-                                // property changes reach bindings on their own thread.
-                                DataStorage.SynchronizationContext.Send(
-                                    delegate
-                                    {
-                                        this.IsLoadingAircraftCfgFiles = false;
-                                    },
-                                    null
-                                    );
-                            }
+                            // Send blocks until the UI context has run the delegate, so
+                            // property changes reach bindings on their own thread.
+                            DataStorage.SynchronizationContext.Send(
+                                delegate
+                                {
+                                    this.IsLoadingAircraftCfgFiles = false;
+                                },
+                                null
+                                );
                         }
 
                         resyncIniFilesRequested.WaitOne();
@@ -336,14 +301,15 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                 {
                     Telemetry.TrackException( ex );
 
-                    // Keeps the first error if the scan already stored one.
-                    lock ( lockObject )
-                    {
-                        if ( resyncFlightSimInstancesError == null )
+                    // Shown until a pass succeeds. The scan's error and map are left as they are,
+                    // so the retry applies them again instead of dropping every folder.
+                    DataStorage.SynchronizationContext.Send(
+                        delegate( Object o )
                         {
-                            resyncFlightSimInstancesError = ex;
-                        }
-                    }
+                            this.Error = (Exception)o;
+                        },
+                        ex
+                        );
 
                     // Waits 2 seconds and then retries by signalling itself, so a lasting failure
                     // repeats at most every 2 seconds instead of spinning.
@@ -377,7 +343,14 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                     foundWatcher = new MonitoredSimObjectParentFolder( pair.Key.StringIdentifier, pair.Key.GvpContentIdentifier, DataStorage.SynchronizationContext, resyncIniFilesRequested );
                     foundWatcher.Owners.AddRange( pair.Value );
 
-                    SimObjectParentFolders.Add( foundWatcher );
+                    // Added on the UI context, as folders are removed.
+                    DataStorage.SynchronizationContext.Send(
+                        delegate( object folder )
+                        {
+                            SimObjectParentFolders.Add( (MonitoredSimObjectParentFolder)folder );
+                        },
+                        foundWatcher
+                    );
                 }
                 else
                 {
