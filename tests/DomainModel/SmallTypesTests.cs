@@ -16,6 +16,9 @@ namespace Jaltavia.EditVoicepack.Tests.DomainModel
 {
     public class SmallTypesTests
     {
+        private readonly EventedList<int> relayingList = new EventedList<int>();
+        private readonly List<string> relayed = new List<string>();
+
         [Fact]
         public void CancelationIsOneWayAndNoneNeverCancels()
         {
@@ -33,16 +36,25 @@ namespace Jaltavia.EditVoicepack.Tests.DomainModel
         [Fact]
         public void AWeakSubscriptionRelaysChangesWhileItsHandlerLives()
         {
-            var list = new EventedList<int>();
-            var seen = new List<string>();
-            ListChangedEventHandler<int> handler = (sender, e) => seen.Add(e.Action + " " + e.Item + " " + (sender == list));
-            new WeekEventSubscription<int>(list, handler);
+            // Only the subscription holds the handler, made on a thread that has ended; its
+            // target, this test, lives on.
+            var thread = new Thread(this.SubscribeRelay);
+            thread.Start();
+            thread.Join();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
 
-            list.Add(5);
-            list.Remove(5);
+            this.relayingList.Add(5);
+            this.relayingList.Remove(5);
 
-            Assert.Equal(new[] { "Add 5 True", "Remove 5 True" }, seen);
-            GC.KeepAlive(handler);
+            Assert.Equal(new[] { "Add 5 True", "Remove 5 True" }, this.relayed);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SubscribeRelay()
+        {
+            new WeekEventSubscription<int>(this.relayingList, (sender, e) => this.relayed.Add(e.Action + " " + e.Item + " " + (sender == this.relayingList)));
         }
 
         [Fact]

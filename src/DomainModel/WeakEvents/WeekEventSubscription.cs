@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Jaltavia.EditVoicepack.DataModel.Collections;
 
 namespace Jaltavia.EditVoicepack.DomainModel.WeakEvents
@@ -14,23 +15,26 @@ namespace Jaltavia.EditVoicepack.DomainModel.WeakEvents
         private readonly WeakReference sourceWeakRefence;
 
         //weak reference is used so that the subscriber not restricted in its life by the source
-        //the subscription method pointers are held in this object as weak references
-        private readonly WeakReference actionWeakRefence;
+        //the subscriber is held in this object as a weak reference, its method strongly, so the
+        //handler lives as long as its subscriber does
+        private readonly WeakReference targetWeakReference;
+        private readonly MethodInfo method;
 
         public WeekEventSubscription(EventedList<T> eventedList, ListChangedEventHandler<T> action)
         {
             sourceWeakRefence = new WeakReference(eventedList);
-            actionWeakRefence = new WeakReference(action);
+            targetWeakReference = new WeakReference(action.Target);
+            method = action.Method;
             // The list holds this object strongly, so it lives as long as the list does.
             eventedList.ListChanged += OnEventedListChanged;
         }
 
         private void OnEventedListChanged(object sender, ListChangedEventArgs<T> e)
         {
-            var action = (ListChangedEventHandler<T>)actionWeakRefence.Target;
-            // The handler is gone, so unsubscribe on the next change; until a change arrives this
-            // object stays attached.
-            if (action == null)
+            var target = targetWeakReference.Target;
+            // The subscriber is gone, so unsubscribe on the next change; until a change arrives
+            // this object stays attached.
+            if (target == null)
             {
                 //target has been GC so clean up
                 var source = (EventedList<T>)sourceWeakRefence.Target;
@@ -42,6 +46,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.WeakEvents
             }
             else
             {
+                var action = (ListChangedEventHandler<T>)Delegate.CreateDelegate(typeof(ListChangedEventHandler<T>), target, method);
                 action(sender, e); // invoke the subscriber method
             }
         }
