@@ -42,7 +42,7 @@ namespace Jaltavia.EditVoicepack.DomainModel
 					// An existing mapping with this name is opened first. In that case no file
 					// stream is opened, and fileStream stays null.
 					this.memoryMappedFileHandle = Win32API.OpenFileMapping(
-							Win32API.FileMapAccess.FileMapAllAccess,
+							Win32API.FileMapAccess.FileMapRead,
 							false,
 							name);
 
@@ -56,11 +56,12 @@ namespace Jaltavia.EditVoicepack.DomainModel
 								4096,
 								FileOptions.None);
 
-						// Allocate the memory section
+						// Allocate the memory section. A read-only section cannot be larger than
+						// its file; a size of 0 makes it as large as the file.
 						this.memoryMappedFileHandle = Win32API.CreateFileMapping(
 								this.fileStream,
 								Win32API.FileMapProtection.PageReadonly,
-								Int64.MaxValue,
+								0,
 								name);
 						// Win32Exception with no arguments picks up the last Win32 error. The
 						// DllImport sets SetLastError, which makes that error available.
@@ -79,12 +80,9 @@ namespace Jaltavia.EditVoicepack.DomainModel
 					// Calculate a valid start index in the file that's a multiple of allocation granularity
 					this.fileMapStart = (startIndex / this.allocationGranularity) * this.allocationGranularity;
 
-					// Calculate the length of valid bytes from fileMapStart using 4K granularity, not including 
-					// startIndex so that we have a whole number of F32 samples
-					Int64 numberPages = (startIndex - this.fileMapStart + length +
-							(this.allocationGranularity - 1)) / this.allocationGranularity;
-
-					this.fileMapLength = numberPages * this.allocationGranularity;
+					// The view runs from fileMapStart to the end of the bytes asked for: all bytes
+					// of a view must lie within the section, which is only as large as the file.
+					this.fileMapLength = startIndex - this.fileMapStart + length;
 
 					this.memoryMappedViewHandle = Win32API.MapViewOfFile(
 							this.memoryMappedFileHandle,
@@ -161,6 +159,7 @@ namespace Jaltavia.EditVoicepack.DomainModel
 				if (this.memoryMappedViewHandle != IntPtr.Zero)
 				{
 					Win32API.UnmapViewOfFile(this.memoryMappedViewHandle);
+					this.memoryMappedViewHandle = IntPtr.Zero;
 				}
 
 				if (this.memoryMappedFileHandle != IntPtr.Zero)
@@ -248,8 +247,8 @@ namespace Jaltavia.EditVoicepack.DomainModel
 						Int64 ddMaxSize,
 						String lpName)
 				{
-					Int32 hi = (int)(ddMaxSize / Int32.MaxValue);
-					Int32 low = (int)(ddMaxSize % Int32.MaxValue);
+					Int32 hi = (int)(ddMaxSize >> 32);
+					Int32 low = (int)(ddMaxSize & 0xFFFFFFFF);
 
 					return CreateFileMapping(
 							File.SafeFileHandle.DangerousGetHandle(),
@@ -289,8 +288,8 @@ namespace Jaltavia.EditVoicepack.DomainModel
 						Int64 ddFileOffset,
 						Int32 dwNumberOfBytesToMap)
 				{
-					Int32 hi = (int)(ddFileOffset / Int32.MaxValue);
-					Int32 low = (int)(ddFileOffset % Int32.MaxValue);
+					Int32 hi = (int)(ddFileOffset >> 32);
+					Int32 low = (int)(ddFileOffset & 0xFFFFFFFF);
 
 					return MapViewOfFile(hFileMapping, dwDesiredAccess, hi, low, dwNumberOfBytesToMap);
 				}

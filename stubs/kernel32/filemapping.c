@@ -3,9 +3,10 @@
  * (OpenFileMapping, CreateFileMapping, GetSystemInfo, MapViewOfFile, UnmapViewOfFile,
  * CloseHandle), done with mmap for Mono on Linux. The file handle it is given is the Unix file
  * descriptor of Mono's FileStream. A mapping handle stands for a read-only section of that file,
- * found again by its name while a handle to it is open; a section may be larger than its file,
- * and a view reads zeros past the end of the file. On failure errno is set to the Win32 error
- * code, which Mono gives back as Marshal.GetLastWin32Error; on success to 0.
+ * found again by its name while a handle to it is open. As on Windows, a read-only section is at
+ * most as large as its file, and all bytes of a view lie within its section; a view reads zeros
+ * past the end of a file that has shrunk since. On failure errno is set to the Win32 error code,
+ * which Mono gives back as Marshal.GetLastWin32Error; on success to 0.
  */
 #include <errno.h>
 #include <pthread.h>
@@ -137,11 +138,17 @@ void *CreateFileMappingA(void *file, void *attributes, uint32_t protect, uint32_
         return leave(NULL, error);
     }
     s->fd = fd;
-    /* A maximum size of 0 is the size of the file. */
+    /* A maximum size of 0 is the size of the file; a read-only section cannot grow its file. */
     s->size = ((uint64_t)maximumSizeHigh << 32) | maximumSizeLow;
     if (s->size == 0)
     {
         s->size = (uint64_t)st.st_size;
+    }
+    else if (s->size > (uint64_t)st.st_size)
+    {
+        close(fd);
+        free(s);
+        return leave(NULL, ERROR_NOT_ENOUGH_MEMORY);
     }
     s->name = name == NULL ? NULL : strdup(name);
     s->handles = 1;
