@@ -575,7 +575,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                             markers = null;
                             break;
                         case "warnings":
-                            parsingIgnoredWarnings = true;
+                            parsingIgnoredWarnings = false;
                             break;
                     }
                 }

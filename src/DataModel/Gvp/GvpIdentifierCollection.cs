@@ -87,10 +87,10 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
                 nextAvailableId++;
             }
             GvpIdentifier identifier = new GvpIdentifier(nextAvailableId++, identifierText);
-            lookupFromId.Add(identifier.Id, identifier);
             // Text is already upper-cased by the constructor, so this key matches the one the
-            // string indexer builds; a duplicate text throws from Add.
+            // string indexer builds; a duplicate text throws from Add before the id is entered.
             lookupFromName.Add(identifier.Text.ToUpperInvariant(), identifier);
+            lookupFromId.Add(identifier.Id, identifier);
             return identifier;
         }
 

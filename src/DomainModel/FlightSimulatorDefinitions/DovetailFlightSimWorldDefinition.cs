@@ -94,13 +94,11 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
                 var expectedMajorVersion = 1;
                 if (fswMajorVersion == expectedMajorVersion)
                 {
-                    // The third placeholder is also given the major part, so the "full version"
-                    // shown is just the major number again.
-                    report.AppendLine(String.Format("  [Condition met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, fswMajorVersion));
+                    report.AppendLine(String.Format("  [Condition met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, SystemAccess.GetVersionInfo(fswExeFile).FileVersion));
                 }
                 else
                 {
-                    report.AppendLine(String.Format("  [Condition not met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, fswMajorVersion));
+                    report.AppendLine(String.Format("  [Condition not met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, SystemAccess.GetVersionInfo(fswExeFile).FileVersion));
                     conditionsMet = false;
                 }
             }

@@ -122,7 +122,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
             if (AddonXmlFolder != null)
             {
                 currentFileNameStack.Push(AddonXmlFolder);
-                log.Append("scanning for add-on.xml: " + AddonXmlFolder);
+                log.AppendLine("scanning for add-on.xml: " + AddonXmlFolder);
 
                 foreach (var folder in SystemAccess.GetDirectories(AddonXmlFolder, "*.*", SearchOption.TopDirectoryOnly))
                 {

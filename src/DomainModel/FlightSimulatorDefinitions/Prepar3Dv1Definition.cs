@@ -73,12 +73,10 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
                 // 4 and fails one expecting 5.
                 int actualMajorVersion = exeFileVersion.FileMajorPart;
                 if (actualMajorVersion == ExpectedMajorExeFileVersion)
-                    report.AppendLine($"  [Condition met] Prepar3D should have major file version {ExpectedMajorExeFileVersion}, got major version {actualMajorVersion}. The full version is {actualMajorVersion}.");
+                    report.AppendLine($"  [Condition met] Prepar3D should have major file version {ExpectedMajorExeFileVersion}, got major version {actualMajorVersion}. The full version is {exeFileVersion.FileVersion}.");
                 else
                 {
-                    // The "full version" text repeats the major part, not the whole version
-                    // string.
-                    report.AppendLine($"  [Condition not met] Prepar3D should have major file version {ExpectedMajorExeFileVersion}, got major version {actualMajorVersion}. The full version is {actualMajorVersion}.");
+                    report.AppendLine($"  [Condition not met] Prepar3D should have major file version {ExpectedMajorExeFileVersion}, got major version {actualMajorVersion}. The full version is {exeFileVersion.FileVersion}.");
                     isValid = false;
                 }
             }

@@ -58,9 +58,13 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
             // queued twice instead of missed.
             this.fileSystemWatcher.EnableRaisingEvents = true;
 
-            foreach ( var file in SystemAccess.GetFiles( this.Path, "aircraft.cfg", SearchOption.AllDirectories ) )
+            // Under the lock, as the watcher may already be queuing.
+            lock ( changedFiles )
             {
-                this.changedFiles.Enqueue( file );
+                foreach ( var file in SystemAccess.GetFiles( this.Path, "aircraft.cfg", SearchOption.AllDirectories ) )
+                {
+                    this.changedFiles.Enqueue( file );
+                }
             }
         }
 
