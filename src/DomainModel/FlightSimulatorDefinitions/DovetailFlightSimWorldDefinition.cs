@@ -90,15 +90,16 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
 
             if (conditionsMet)
             {
-                int fswMajorVersion = SystemAccess.GetVersionInfo(fswExeFile).FileMajorPart;
+                var fswExeFileVersion = SystemAccess.GetVersionInfo(fswExeFile);
+                int fswMajorVersion = fswExeFileVersion.FileMajorPart;
                 var expectedMajorVersion = 1;
                 if (fswMajorVersion == expectedMajorVersion)
                 {
-                    report.AppendLine(String.Format("  [Condition met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, SystemAccess.GetVersionInfo(fswExeFile).FileVersion));
+                    report.AppendLine(String.Format("  [Condition met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, fswExeFileVersion.FileVersion));
                 }
                 else
                 {
-                    report.AppendLine(String.Format("  [Condition not met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, SystemAccess.GetVersionInfo(fswExeFile).FileVersion));
+                    report.AppendLine(String.Format("  [Condition not met] FSW.EXE should have major file version {0}, got major version {1}. The full version is {2}.", expectedMajorVersion, fswMajorVersion, fswExeFileVersion.FileVersion));
                     conditionsMet = false;
                 }
             }

@@ -235,6 +235,12 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
         /// </summary>
         void MonitorSimObjectsThread()
         {
+            // Sets Error on the UI context, after a pass and after a failed one.
+            SendOrPostCallback setError = delegate( Object o )
+            {
+                this.Error = (Exception)o;
+            };
+
             while ( true )
             {
                 try
@@ -289,13 +295,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                     AddOrUpdateSimObjectParentFolders( parentPathsWithOwnerWorkingCopy );
 
                     // Clears the error on success because a null error is passed as well.
-                    DataStorage.SynchronizationContext.Send(
-                        delegate( Object o )
-                        {
-                            this.Error = (Exception)o;
-                        },
-                        error
-                        );
+                    DataStorage.SynchronizationContext.Send( setError, error );
                 }
                 catch ( Exception ex )
                 {
@@ -303,13 +303,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
 
                     // Shown until a pass succeeds. The scan's error and map are left as they are,
                     // so the retry applies them again instead of dropping every folder.
-                    DataStorage.SynchronizationContext.Send(
-                        delegate( Object o )
-                        {
-                            this.Error = (Exception)o;
-                        },
-                        ex
-                        );
+                    DataStorage.SynchronizationContext.Send( setError, ex );
 
                     // Waits 2 seconds and then retries by signalling itself, so a lasting failure
                     // repeats at most every 2 seconds instead of spinning.
