@@ -222,10 +222,10 @@ namespace Jaltavia.EditVoicepack.DomainModel
 			/// <summary>
 			/// Runs before the value changes, so the Remove call still sees the old identifier.
 			/// </summary>
-			private void AircraftCfgPropertyChangingHandler(Object sender, PropertyChangingEventArgs propertyChangedEventArgs)
+			private void AircraftCfgPropertyChangingHandler(Object sender, PropertyChangingEventArgs propertyChangingEventArgs)
 
 			{
-				switch (propertyChangedEventArgs.PropertyName)
+				switch (propertyChangingEventArgs.PropertyName)
 				{
 					case "AtcModelGvpIdentifier":
 						this.RemoveAtcModel((MonitoredAircraftCfgFile)sender);

@@ -29,10 +29,9 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
 
         public override IEnumerable<string> GetMainConfigPaths()
         {
-            // Despite the variable name this is the roaming ApplicationData folder, not My
-            // Documents; FSX.CFG lives there.
-            var myDocumentsPath = SystemAccess.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            yield return Path.Combine(myDocumentsPath, @"Microsoft\FSX\FSX.CFG");
+            // FSX.CFG lives in the roaming ApplicationData folder.
+            var appDataFolder = SystemAccess.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            yield return Path.Combine(appDataFolder, @"Microsoft\FSX\FSX.CFG");
         }
 
         public override string MainExecutableFilename => "FSX.exe";

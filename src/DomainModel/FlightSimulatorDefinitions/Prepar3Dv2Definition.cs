@@ -14,8 +14,8 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
 
         public override IEnumerable<string> GetMainConfigPaths()
         {
-            var myDocumentsPath = SystemAccess.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            yield return Path.Combine(myDocumentsPath, @"Lockheed Martin\Prepar3D v2\Prepar3D.CFG");
+            var appDataFolder = SystemAccess.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            yield return Path.Combine(appDataFolder, @"Lockheed Martin\Prepar3D v2\Prepar3D.CFG");
         }
 
         public override string FullTitle => "Lockheed Martin's Prepar3D® v2";

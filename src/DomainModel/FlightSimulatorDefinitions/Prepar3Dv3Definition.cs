@@ -16,8 +16,8 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
         {
             // Returns the roaming ApplicationData path whether or not the file exists, unlike v4
             // and later.
-            var myDocumentsPath = SystemAccess.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            yield return Path.Combine(myDocumentsPath, @"Lockheed Martin\Prepar3D v3\Prepar3D.CFG");
+            var appDataFolder = SystemAccess.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            yield return Path.Combine(appDataFolder, @"Lockheed Martin\Prepar3D v3\Prepar3D.CFG");
         }
 
         public override string FullTitle => "Lockheed Martin's Prepar3D® v3";

@@ -197,11 +197,11 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                 catch ( Exception ex )
                 {
                     // The folders still on the stack show where the scan was when it failed.
-                    var messageStrings = new List<string>();
+                    var folderPaths = new List<string>();
 
-                    messageStrings.AddRange( processingFolders );
+                    folderPaths.AddRange( processingFolders );
 
-                    throw new ScanFlightSimulatorInstallationException( "Error scanning flight simulator folders.", messages.ToString(), messageStrings, ex );
+                    throw new ScanFlightSimulatorInstallationException( "Error scanning flight simulator folders.", messages.ToString(), folderPaths, ex );
                 }
             }
             catch ( Exception ex )

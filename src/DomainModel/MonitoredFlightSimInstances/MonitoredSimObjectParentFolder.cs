@@ -124,9 +124,9 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
 
                 if ( shouldRemove )
                 {
-                    synchronizationContext.Send( delegate( Object s2 )
+                    synchronizationContext.Send( delegate( Object index )
                         {
-                            Owners.RemoveAt( (Int32)s2 );
+                            Owners.RemoveAt( (Int32)index );
                         },
                         i );
                 }
@@ -147,9 +147,9 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
 
                 if ( shouldAdd )
                 {
-                    synchronizationContext.Send( delegate( Object s2 )
+                    synchronizationContext.Send( delegate( Object owner )
                         {
-                            Owners.Add( (FlightSimInfo)s2 );
+                            Owners.Add( (FlightSimInfo)owner );
                         },
                         scanned );
                 }
