@@ -48,7 +48,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
             isFlightSimulator2004Supported = false;
             // FS2004 is offered only when that uninstall key is absent. The flag must be set here
             // before OpenFileDialogFilter is read.
-            if (DetectEditVoiepack31() == false)
+            if (DetectEditVoicepack31() == false)
             {
                 supported.Add(new FlightSimulator2004Definition());
                 isFlightSimulator2004Supported = true;
@@ -271,7 +271,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
             return null;
         }
 
-        private static bool DetectEditVoiepack31()
+        private static bool DetectEditVoicepack31()
         {
             // Always looks under Wow6432Node on a 64-bit OS, whatever the bitness of the
             // definition.

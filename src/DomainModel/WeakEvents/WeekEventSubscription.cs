@@ -12,7 +12,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.WeakEvents
     public class WeekEventSubscription<T>
     {
         //used as weak reference to the source
-        private readonly WeakReference sourceWeakRefence;
+        private readonly WeakReference sourceWeakReference;
 
         //weak reference is used so that the subscriber not restricted in its life by the source
         //the subscriber is held in this object as a weak reference, its method strongly, so the
@@ -22,7 +22,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.WeakEvents
 
         public WeekEventSubscription(EventedList<T> eventedList, ListChangedEventHandler<T> action)
         {
-            sourceWeakRefence = new WeakReference(eventedList);
+            sourceWeakReference = new WeakReference(eventedList);
             targetWeakReference = new WeakReference(action.Target);
             method = action.Method;
             // The list holds this object strongly, so it lives as long as the list does.
@@ -37,7 +37,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.WeakEvents
             if (target == null)
             {
                 //target has been GC so clean up
-                var source = (EventedList<T>)sourceWeakRefence.Target;
+                var source = (EventedList<T>)sourceWeakReference.Target;
                 // The list may already be collected even though it is raising this event's sender.
                 if (source != null)
                 {

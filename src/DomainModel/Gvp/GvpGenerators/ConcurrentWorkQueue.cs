@@ -62,7 +62,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
 
 		private static readonly ManualResetEvent dataAvailableEvent = new ManualResetEvent(false);
 		private static readonly object lockObject = new object();
-		private static int nextPartionIndex;
+		private static int nextPartitionIndex;
 		private static readonly List<string> partitionKeys = new List<string>();
 		private static readonly Dictionary<string, FibonacciHeap<string, Func<bool>>> workQueues = new Dictionary<string, FibonacciHeap<string, Func<bool>>>();
 
@@ -93,16 +93,16 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
 						for (int index = 0; index < partitionKeys.Count; index++)
 						{
 							// The scan starts just after the partition served last.
-							// nextPartionIndex may equal the list count, which the modulo wraps to
+							// nextPartitionIndex may equal the list count, which the modulo wraps to
 							// 0. Example: 3 partitions, next index 3, index 0 gives offset 0.
-							int offset = (index + nextPartionIndex)%partitionKeys.Count;
+							int offset = (index + nextPartitionIndex)%partitionKeys.Count;
 							partitionKey = partitionKeys[offset];
 							workQueue = workQueues[partitionKey];
 							if (workQueue.Count > 0)
 							{
 								// The next scan begins after this partition, so one busy partition
 								// cannot take every turn while others have work.
-								nextPartionIndex = offset + 1;
+								nextPartitionIndex = offset + 1;
 								foundNonEmptyQueue = true;
 								break;
 							}
