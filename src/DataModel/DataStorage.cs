@@ -56,7 +56,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         {
             this.gvpHandler = gvpHandler;
             this.AllModifications = new ModificationMonitor(this, orderedThirdPartyModifications).List;
-            DuplicationMonitor duplicationMonitor = new DuplicationMonitor(this);
+            new DuplicationMonitor(this);
         }
 
         public static IEnumerable<DataStorage> CreateDataStorages(
@@ -747,7 +747,6 @@ namespace Jaltavia.EditVoicepack.DataModel
                 // what excludes the opposite group.
                 if (value != AtcPhraseology)
                 {
-                    var values = Enum.GetValues(typeof(GvpContentIdentifier));
                     switch (value)
                     {
                         case AtcPhraseologyVariant.BuildIn:
@@ -853,7 +852,6 @@ namespace Jaltavia.EditVoicepack.DataModel
                 var values = Enum.GetValues(typeof(GvpContentIdentifier));
                 foreach (var val in values)
                 {
-                    var val2 = (GvpContentIdentifier)val;
                     GetSpecialGroup(itemType).Inclusion = group.Inclusion;
                 }
             }

@@ -453,11 +453,11 @@ namespace Jaltavia.EditVoicepack.DataModel
 
                 foreach (SoundSegment segment in segments)
                 {
-                    // The sample length is cast through ulong to long so the comparison with the
-                    // int SampleEnd is signed. A segment must end within the installed wave file.
+                    // The unsigned sample length and the int SampleEnd are compared as long, so the
+                    // comparison is signed. A segment must end within the installed wave file.
                     // An unknown identifier or variation throws from the indexer instead, and the
                     // callers turn that into a ValidationError.
-                    if ((long)(ulong)dataStorage.GvpHandler.Identifiers[segment.Identifier][segment.Variation][voiceNumber].GetWaveFile().SampleLength < segment.SampleEnd)
+                    if (dataStorage.GvpHandler.Identifiers[segment.Identifier][segment.Variation][voiceNumber].GetWaveFile().SampleLength < segment.SampleEnd)
                     {
                         throw new FileLoadException("An audio fragment is not compatible with this version of Flight Simulator.");
                     }

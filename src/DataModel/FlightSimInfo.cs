@@ -502,7 +502,7 @@ namespace Jaltavia.EditVoicepack.DataModel
 			{
 				fsDirPath = FindFlightSimulatorXDirectoryFromRegistry();
 			}
-			catch (Exception caughtEx)
+			catch (Exception)
 			{
 				try
 				{

@@ -54,8 +54,7 @@ namespace Jaltavia.EditVoicepack.DomainModel
         public override int GetHashCode()
         {
             // StringIdentifier must not be null, or hashing throws.
-            int hash = StringIdentifier.GetHashCode() * 31 + GvpContentIdentifier.GetHashCode();
-            return hash;
+            return StringIdentifier.GetHashCode() * 31 + GvpContentIdentifier.GetHashCode();
         }
 
     }

@@ -61,8 +61,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
         {
             // Reads from the current user hive, not the local machine. Is64Bit is true, so no
             // Wow6432Node segment is added.
-            string path = GetPathFromRegistryKey(Registry.CurrentUser, @"Dovetail Games\Flight Sim World\1.0", "AppPath");
-            return path;
+            return GetPathFromRegistryKey(Registry.CurrentUser, @"Dovetail Games\Flight Sim World\1.0", "AppPath");
         }
 
         public override bool IsExperimental

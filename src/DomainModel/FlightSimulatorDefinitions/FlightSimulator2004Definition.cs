@@ -57,8 +57,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
         {
             // Uses the local machine hive. Is64Bit is false here, so on a 64-bit system the path
             // goes under Wow6432Node.
-            var foundPath = GetPathFromRegistryKey(@"Microsoft\Microsoft Games\Flight Simulator\9.0", "Exe Path");
-            return foundPath;
+            return GetPathFromRegistryKey(@"Microsoft\Microsoft Games\Flight Simulator\9.0", "Exe Path");
         }
 
         public override string GetSceneryCfgPath(string flightSimulatorRootFolder)

@@ -20,8 +20,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
                 // gives the entry count. That count is the one-based index of the final "All
                 // supported" entry: 3 pieces in total make 6 parts, so the index is 3, and 4 with
                 // FS2004.
-                int result = OpenFileDialogFilter.Split(new[] { '|' }).Length/2;
-                return result;
+                return OpenFileDialogFilter.Split(new[] { '|' }).Length/2;
             }
         }
 
@@ -277,8 +276,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
             // definition.
             string wow6432Node = SystemAccess.Is64Bit ? @"Wow6432Node\" : "";
             string key = "SOFTWARE\\" + wow6432Node + @"Microsoft\Windows\CurrentVersion\Uninstall\{1EC65D1D-3911-4F7D-8B6A-63C69EDBFC6E}";
-            var result = SystemAccess.CheckRegistryKeyExists(Registry.LocalMachine, key);
-            return result;
+            return SystemAccess.CheckRegistryKeyExists(Registry.LocalMachine, key);
         }
 
         public override string ToString()

@@ -44,8 +44,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions
         {
             // The key is read through the base helper, so it uses Wow6432Node on 64-bit systems
             // because this definition is not 64-bit.
-            string path = GetPathFromRegistryKey(@"DovetailGames\FSX", "Install_Path");
-            return path;
+            return GetPathFromRegistryKey(@"DovetailGames\FSX", "Install_Path");
         }
 
         protected override bool IsInstalledInFolderDefinitionSpecific(string fullFolderPath, StringBuilder report)
