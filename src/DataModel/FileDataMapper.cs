@@ -1409,7 +1409,7 @@ namespace Jaltavia.EditVoicepack.DataModel
 
                 writer.WriteAttributeString("timestamp", group.Timestamp.ToString("u", CultureInfo.InvariantCulture));
 
-                if (group.CanCreate != 0)
+                if (group.CanCreate != ModificationType.Undefined)
                 {
                     writer.WriteAttributeString("cancreate", group.CanCreate.ToString().ToLowerInvariant());
                 }

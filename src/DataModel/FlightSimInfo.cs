@@ -560,7 +560,7 @@ namespace Jaltavia.EditVoicepack.DataModel
 				{
 					// A value that is not a string makes the cast throw, which is then wrapped
 					// below.
-					fsRoot = (string)fsRegKey.GetValue("SetupPath");
+					fsRoot = (string)fsRegKey.GetValue(requiredKeyName);
 
 					//Handle still found?
 					if (fsRoot == null)
