@@ -29,7 +29,7 @@ namespace Jaltavia.EditVoicepack.Tests.DomainModel
 
             var order = new List<string>();
             var done = new ManualResetEventSlim();
-            Func<string, ConcurrentWorkQueue.Func<bool>> step = name => () =>
+            Func<string, Func<bool>> step = name => () =>
             {
                 lock (order)
                 {

@@ -58,8 +58,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.Gvp.GvpGenerators
 			}
 		}
 
-		public delegate T Func<T>();
-
 		private static readonly ManualResetEvent dataAvailableEvent = new ManualResetEvent(false);
 		private static readonly object lockObject = new object();
 		private static int nextPartitionIndex;
